@@ -83,6 +83,17 @@ namespace NSSMOInterface
         //lock object for writing log to the log file
         private static object m_objLockLogFile = new object();
 
+        /// <summary>
+        /// Creates the interface that copies into the given destination
+        /// </summary>
+        /// <param name="destinationInfo">DestinationInfo class object</param>
+        /// <param name="iConnectTimeout">Connect timeout in seconds</param>
+        public CSBCInterfaceRef(DestinationInfo destinationInfo, int iConnectTimeout)
+        {
+            m_destinationInfo = destinationInfo;
+            m_iConnectTimeout = iConnectTimeout;
+        }
+
         #region Public Methods
 
         /// <summary>
