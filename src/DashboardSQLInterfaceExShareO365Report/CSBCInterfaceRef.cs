@@ -298,6 +298,9 @@ namespace NSSMOInterface
                             sourceConnection.Close();
                     }
                 }
+
+                //close the bulk copy object and with it its destination connection
+                destinationBulkCopy.Close();
             }
         }
 

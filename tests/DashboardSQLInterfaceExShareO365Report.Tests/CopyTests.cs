@@ -1,7 +1,9 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Data.Sqlite;
@@ -70,6 +72,10 @@ namespace NSSMOInterface
         public void CopiesTheQueryRows(string strJob, string strQuery, string strTable)
         {
             Assert.Equal("1|apple|1.5;2||2.25;3|pear|4;", Copy(strJob, strQuery, strTable));
+
+            //once the pools are cleared, no connection of the copy may still be open
+            SqlConnection.ClearAllPools();
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.RemoteEndPoint.ToString() == m_strServer.Replace(',', ':') && c.State == TcpState.Established);
         }
 
         [Fact]
