@@ -138,9 +138,11 @@ namespace NSSMOInterface
                     //create the bulk copy object
                     destinationBulkCopy = new SqlBulkCopy(destinationConnection);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     destinationBulkCopy = null;
+                    WriteLog(@"C:\lass_query_log", "BulkCopyFrom.txt",
+                    @"failed in opening the destination connection Exception : " + "\r\n" + e.ToString() + "\r\n for query : \r\n" + sourceInfo.m_strQuery + "\r\n\r\n");
                 }
                 if (destinationBulkCopy != null)
                 {
@@ -186,8 +188,10 @@ namespace NSSMOInterface
                                 destinationBulkCopy.WriteToServer(dataReader);
                             }
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            WriteLog(@"C:\lass_query_log", "BulkCopyFrom.txt",
+                            @"failed in WriteToServer Exception : " + "\r\n" + e.ToString() + "\r\n for query : \r\n" + sourceInfo.m_strQuery + "\r\n\r\n");
                         }
                         finally
                         {
@@ -350,8 +354,10 @@ namespace NSSMOInterface
 
                     int records = objSqlCommand.ExecuteNonQuery();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    WriteLog(@"C:\lass_query_log", "DirectCopyFrom.txt",
+                    @"failed in running the insert Exception : " + "\r\n" + e.ToString() + "\r\n for query : \r\n" + queryToBuild + "\r\n\r\n");
                 }
 
                 //close the destination connection

@@ -78,16 +78,18 @@ namespace NSSMOInterface
             Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.RemoteEndPoint.ToString() == m_strServer.Replace(',', ':') && c.State == TcpState.Established);
         }
 
-        [Fact]
-        public void FailedBulkCopyIsLogged()
+        [Theory]
+        [InlineData("bulk", "SELECT id, name, amount FROM Missing", "Target", "BulkCopyFrom.txt")]
+        [InlineData("bulk_old", "SELECT id, name, amount FROM Missing", "Target", "BulkCopyFrom.txt")]
+        [InlineData("direct", "SELECT id, name, amount FROM [Src].dbo.Missing", "dbo.Target", "DirectCopyFrom.txt")]
+        public void FailedCopyIsLogged(string strJob, string strQuery, string strTable, string strLogFile)
         {
             Directory.CreateDirectory(@"C:\lass_query_log");
-            File.Delete(@"C:\lass_query_log\BulkCopyFrom.txt");
-            Assert.Equal("", Copy("bulk", "SELECT id, name, amount FROM Missing", "Target"));
-            string strLog = File.ReadAllText(@"C:\lass_query_log\BulkCopyFrom.txt");
-            Assert.Contains("failed in WriteToServer", strLog);
-            Assert.Contains("no such table: Missing", strLog);
-            Assert.Contains("SELECT id, name, amount FROM Missing", strLog);
+            File.Delete(@"C:\lass_query_log\" + strLogFile);
+            Assert.Equal("", Copy(strJob, strQuery, strTable));
+            string strLog = File.ReadAllText(@"C:\lass_query_log\" + strLogFile);
+            Assert.Contains("no such table", strLog);
+            Assert.Contains(strQuery, strLog);
         }
     }
 }
