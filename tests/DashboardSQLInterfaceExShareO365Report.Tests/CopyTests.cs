@@ -79,16 +79,17 @@ namespace NSSMOInterface
         }
 
         [Theory]
-        [InlineData("bulk", "SELECT id, name, amount FROM Missing", "Target", "BulkCopyFrom.txt")]
-        [InlineData("bulk_old", "SELECT id, name, amount FROM Missing", "Target", "BulkCopyFrom.txt")]
-        [InlineData("direct", "SELECT id, name, amount FROM [Src].dbo.Missing", "dbo.Target", "DirectCopyFrom.txt")]
-        public void FailedCopyIsLogged(string strJob, string strQuery, string strTable, string strLogFile)
+        [InlineData("bulk", "SELECT id, name, amount FROM Missing", "Target", "BulkCopyFrom.txt", "failed in WriteToServer", "no such table: Missing")]
+        [InlineData("bulk_old", "SELECT id, name, amount FROM Missing", "Target", "BulkCopyFrom.txt", "failed in WriteToServer", "no such table: Missing")]
+        [InlineData("direct", "SELECT id, name, amount FROM [Src].dbo.Missing", "dbo.Target", "DirectCopyFrom.txt", "failed in running the insert", "no such table: Src.Missing")]
+        public void FailedCopyIsLogged(string strJob, string strQuery, string strTable, string strLogFile, string strFailure, string strError)
         {
             Directory.CreateDirectory(@"C:\lass_query_log");
             File.Delete(@"C:\lass_query_log\" + strLogFile);
             Assert.Equal("", Copy(strJob, strQuery, strTable));
             string strLog = File.ReadAllText(@"C:\lass_query_log\" + strLogFile);
-            Assert.Contains("no such table", strLog);
+            Assert.Contains(strFailure, strLog);
+            Assert.Contains(strError, strLog);
             Assert.Contains(strQuery, strLog);
         }
     }
