@@ -352,7 +352,7 @@ namespace NSSMOInterface
                     objSqlCommand.CommandText = queryToBuild;
                     objSqlCommand.CommandTimeout = 0;
 
-                    int records = objSqlCommand.ExecuteNonQuery();
+                    objSqlCommand.ExecuteNonQuery();
                 }
                 catch (Exception e)
                 {
